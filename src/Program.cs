@@ -29,10 +29,10 @@ namespace ImageFilter
         {
             try
             {
-                // The suffix goes before the first dot, not the last, so "a.b.png" becomes
-                // "a_filter.b.png"; a path with no dot makes IndexOf return -1 and Substring
+                // The suffix goes before the last dot, the extension's, so "a.b.png" becomes
+                // "a.b_filter.png"; a path with no dot makes LastIndexOf return -1 and Substring
                 // throw, which the catch below reports.
-                string path = imagepath.Substring(0, imagepath.IndexOf(".")) + "_filter" + imagepath.Substring(imagepath.IndexOf("."), imagepath.Length - imagepath.IndexOf("."));
+                string path = imagepath.Substring(0, imagepath.LastIndexOf(".")) + "_filter" + imagepath.Substring(imagepath.LastIndexOf("."), imagepath.Length - imagepath.LastIndexOf("."));
                 Bitmap srcimg = new Bitmap(imagepath);
                 // A number outside 1 to 4 matches no case, so nothing is saved and no error is
                 // shown.

@@ -88,6 +88,13 @@ namespace ImageFilter.Tests
         }
 
         [Fact]
+        public void ResultGoesBeforeTheExtensionInAFolderWithADot()
+        {
+            string image = Draw(Path.Combine("my.pics", "a.b.png"), 2, 2, (x, y) => Color.White);
+            using (RunOk(3, image, "a.b_filter.png")) { }
+        }
+
+        [Fact]
         public void OilPaintKeepsTwoFlatAreas()
         {
             Color left = Color.FromArgb(200, 40, 40), right = Color.FromArgb(40, 80, 200);
