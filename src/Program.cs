@@ -254,30 +254,6 @@ namespace ImageFilter
 
                     Array.Copy(sumB, sumB2, smooth);
 
-                    curMax = 0;
-                    MaxIndex = 0;
-
-                    // The most populated bin wins, and the output colour is the average colour of
-                    // the pixels in that bin; curMax is at least 1 because the window is never
-                    // empty.
-                    for (int l = 0; l < smooth; l++)
-                    {
-                        if (curMax < intensityCount2[l])
-                        {
-                            curMax = intensityCount2[l];
-
-                            MaxIndex = l;
-                        }
-                    }
-
-                    PosR = y * stride;
-
-                    Dstarray[PosR + 0] = (byte)(sumR2[MaxIndex] / curMax);
-
-                    Dstarray[PosR + 1] = (byte)(sumG2[MaxIndex] / curMax);
-
-                    Dstarray[PosR + 2] = (byte)(sumB2[MaxIndex] / curMax);
-
                     Flag = false;
                 }
                 else
@@ -324,6 +300,30 @@ namespace ImageFilter
                     Array.Copy(sumB, sumB2, smooth);
 
                 }
+
+                curMax = 0;
+                MaxIndex = 0;
+
+                // The most populated bin wins, and the output colour is the average colour of
+                // the pixels in that bin; curMax is at least 1 because the window is never
+                // empty.
+                for (int l = 0; l < smooth; l++)
+                {
+                    if (curMax < intensityCount2[l])
+                    {
+                        curMax = intensityCount2[l];
+
+                        MaxIndex = l;
+                    }
+                }
+
+                PosR = y * stride;
+
+                Dstarray[PosR + 0] = (byte)(sumR2[MaxIndex] / curMax);
+
+                Dstarray[PosR + 1] = (byte)(sumG2[MaxIndex] / curMax);
+
+                Dstarray[PosR + 2] = (byte)(sumB2[MaxIndex] / curMax);
 
                 for (int j = 1; j < width; j++)
                 {

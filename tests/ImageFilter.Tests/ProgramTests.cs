@@ -111,6 +111,18 @@ namespace ImageFilter.Tests
         }
 
         [Fact]
+        public void OilPaintPaintsTheLeftmostColumnOnEveryRow()
+        {
+            Color grey = Color.FromArgb(200, 200, 200);
+            string image = Draw("stripe.png", 20, 12, (x, y) => x == 0 ? Color.Black : grey);
+            using (Bitmap result = RunOk(4, image, "stripe_filter.png"))
+            {
+                for (int y = 1; y < 12; y++)
+                    AssertColour(grey, result.GetPixel(0, y));
+            }
+        }
+
+        [Fact]
         public void UnknownKeySavesNothing()
         {
             string image = Draw("photo.png", 2, 2, (x, y) => Color.White);
