@@ -123,6 +123,35 @@ namespace ImageFilter.Tests
         }
 
         [Fact]
+        public void PencilSketchIsGreyAndDarkensTheEdge()
+        {
+            string image = Draw("edge.png", 40, 30, (x, y) => x < 20 ? Color.FromArgb(180, 200, 230) : Color.FromArgb(60, 40, 30));
+            using (Bitmap result = RunOk(1, image, "edge_filter.png"))
+            {
+                Assert.Equal(new Size(40, 30), result.Size);
+                for (int y = 0; y < 30; y++)
+                    for (int x = 0; x < 40; x++)
+                    {
+                        Color c = result.GetPixel(x, y);
+                        Assert.True(c.R == c.G && c.G == c.B, "not grey at " + x + "," + y + ": " + c);
+                    }
+                Assert.True(result.GetPixel(19, 15).R < result.GetPixel(8, 15).R);
+            }
+        }
+
+        [Fact]
+        public void ColourPencilSketchKeepsRedAndDarkensTheEdge()
+        {
+            string image = Draw("red.png", 40, 30, (x, y) => x < 20 ? Color.FromArgb(200, 30, 30) : Color.FromArgb(220, 220, 220));
+            using (Bitmap result = RunOk(2, image, "red_filter.png"))
+            {
+                Color flat = result.GetPixel(8, 15), edge = result.GetPixel(19, 15);
+                Assert.True(flat.R > flat.G + 100 && flat.R > flat.B + 100, "not red: " + flat);
+                Assert.True(edge.R + edge.G + edge.B < flat.R + flat.G + flat.B, edge + " not darker than " + flat);
+            }
+        }
+
+        [Fact]
         public void UnknownKeySavesNothing()
         {
             string image = Draw("photo.png", 2, 2, (x, y) => Color.White);
