@@ -29,10 +29,11 @@ namespace ImageFilter
         {
             try
             {
-                // The suffix goes before the last dot, the extension's, so "a.b.png" becomes
-                // "a.b_filter.png"; a path with no dot makes LastIndexOf return -1 and Substring
-                // throw, which the catch below reports.
-                string path = imagepath.Substring(0, imagepath.LastIndexOf(".")) + "_filter" + imagepath.Substring(imagepath.LastIndexOf("."), imagepath.Length - imagepath.LastIndexOf("."));
+                // The suffix goes before the last dot of the file name, the extension's, so
+                // "my.pics/a.b.png" becomes "my.pics/a.b_filter.png"; a file name with no dot makes
+                // LastIndexOf return -1 and Substring throw, which the catch below reports.
+                int dot = imagepath.LastIndexOf('.', imagepath.Length - 1, System.IO.Path.GetFileName(imagepath).Length);
+                string path = imagepath.Substring(0, dot) + "_filter" + imagepath.Substring(dot, imagepath.Length - dot);
                 Bitmap srcimg = new Bitmap(imagepath);
                 // A number outside 1 to 4 matches no case, so nothing is saved and no error is
                 // shown.

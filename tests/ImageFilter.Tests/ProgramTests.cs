@@ -163,10 +163,14 @@ namespace ImageFilter.Tests
         [Fact]
         public void FailureGoesToTheMessageBox()
         {
-            string image = Draw("nodot", 2, 2, (x, y) => Color.White);
+            // A file name with no dot fails even in a folder with one, where the suffix must not
+            // go: nothing is saved in the folder that it would make.
+            string image = Draw(Path.Combine("my.pics", "nodot"), 2, 2, (x, y) => Color.White);
+            string wrong = Directory.CreateDirectory(Path.Combine(dir, "my_filter.pics")).FullName;
             string stderr;
             Assert.NotEqual(0, Run(3, image, out stderr));
             Assert.Contains("System.Windows.Forms.MessageBox.Show", stderr);
+            Assert.Empty(Directory.GetFiles(wrong));
         }
     }
 }
