@@ -164,7 +164,7 @@ namespace ImageFilter.Tests
         public void FailureGoesToTheMessageBox()
         {
             // A file name with no dot fails even in a folder with one, where the suffix must not
-            // go: nothing is saved in the folder that it would make.
+            // go: nothing is saved in the folder that the suffix would name.
             string image = Draw(Path.Combine("my.pics", "nodot"), 2, 2, (x, y) => Color.White);
             string wrong = Directory.CreateDirectory(Path.Combine(dir, "my_filter.pics")).FullName;
             string stderr;
