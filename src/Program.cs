@@ -155,7 +155,6 @@ namespace ImageFilter
             // Smooth is the number of intensity bins and must be at least 1 to give a valid array
             // size.
             smooth = smooth < 1 ? 1 : smooth;
-            smooth = Math.Max(1, smooth);
             Bitmap dstBitmap = new Bitmap(srcBitmap);
 
             int width = srcBitmap.Width;
