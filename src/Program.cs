@@ -112,11 +112,10 @@ namespace ImageFilter
             byte* scan0 = (byte*)bitmapData.Scan0;
             // This is the row padding skipped after each row; for 32bpp it is usually 0.
             int nOffset = bitmapData.Stride - width * 4;
-            int nWidth = width;
-            int r = 10, g = 130, b = 200;
+            int r, g, b;
             for (int y = 0; y < height; ++y)
             {
-                for (int x = 0; x < nWidth; ++x)
+                for (int x = 0; x < width; ++x)
                 {
                     b = scan0[0];
                     g = scan0[1];
@@ -384,12 +383,10 @@ namespace ImageFilter
 
 
 
-            // Only the R, G and B bytes were rewritten, so alpha is carried over from the source.
-            Srcarray = (byte[])Dstarray.Clone();
-
             //将数组的所有像素值复制到第二图像的数据区
 
-            System.Runtime.InteropServices.Marshal.Copy(Srcarray, 0, srcptr, srcLength);
+            // Only the R, G and B bytes were rewritten, so alpha is carried over from the source.
+            System.Runtime.InteropServices.Marshal.Copy(Dstarray, 0, srcptr, srcLength);
 
             //解锁图像源的数据区
 
