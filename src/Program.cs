@@ -44,18 +44,18 @@ namespace ImageFilter
                         // The destination is loaded from the same file so it has the source's
                         // size, format and stride, which is why one stride value serves both
                         // buffers.
-                        Bitmap dstimg1 = new Bitmap(imagepath);
+                        Bitmap dstimg = new Bitmap(imagepath);
                         // The texture is loaded by a relative name, so it is resolved against the
                         // current working directory and not against the image's folder.
-                        Bitmap textureimage1 = new Bitmap("Texture.jpg");
+                        Bitmap textureimage = new Bitmap("Texture.jpg");
                         BitmapData srcbitmapdata = srcimg.LockBits(new Rectangle(0, 0, srcimg.Width, srcimg.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, srcimg.PixelFormat);
-                        BitmapData dstbitmapdata = dstimg1.LockBits(new Rectangle(0, 0, dstimg1.Width, dstimg1.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, dstimg1.PixelFormat);
-                        BitmapData textureimagebitmapdata = textureimage1.LockBits(new Rectangle(0, 0, textureimage1.Width, textureimage1.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, textureimage1.PixelFormat);
+                        BitmapData dstbitmapdata = dstimg.LockBits(new Rectangle(0, 0, dstimg.Width, dstimg.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, dstimg.PixelFormat);
+                        BitmapData textureimagebitmapdata = textureimage.LockBits(new Rectangle(0, 0, textureimage.Width, textureimage.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, textureimage.PixelFormat);
                         // Width, height and stride come from the source only; the native call must
                         // rely on the destination having the same layout.
                         int width = srcimg.Width, height = srcimg.Height;
                         int stride = srcbitmapdata.Stride;
-                        int texturewidth = textureimage1.Width, textureheight = textureimage1.Height;
+                        int texturewidth = textureimage.Width, textureheight = textureimage.Height;
                         int texturestride = textureimagebitmapdata.Stride;
 
                         byte* srcbmpptr = (byte*)srcbitmapdata.Scan0;
@@ -72,10 +72,10 @@ namespace ImageFilter
                         }
                         // The bits must be unlocked before Save, because GDI+ does not write a
                         // bitmap while it is locked.
-                        textureimage1.UnlockBits(textureimagebitmapdata);
+                        textureimage.UnlockBits(textureimagebitmapdata);
                         srcimg.UnlockBits(srcbitmapdata);
-                        dstimg1.UnlockBits(dstbitmapdata);
-                        dstimg1.Save(path);
+                        dstimg.UnlockBits(dstbitmapdata);
+                        dstimg.Save(path);
                         break;
                     case (int)ImageFilterEnum.OldPhotoFilter:
                         OldPhotoFilter(srcimg).Save(path);
