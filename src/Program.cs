@@ -192,7 +192,7 @@ namespace ImageFilter
 
 
 
-            int bytespersize = 4;
+            int bytesperpixel = 4;
             int[] intensityCount = new int[smooth];
 
             int[] sumR = new int[smooth];
@@ -210,14 +210,14 @@ namespace ImageFilter
             int PosB;
             int intensity;
             int intensity2;
-            bool Flag = true;
+            bool firstRow = true;
 
             // The histogram of the window slides: the first row is built in full, each later row
             // drops its top row and adds a new bottom row, and each column step then swaps one
             // column.
             for (int y = 0; y < height; y++)
             {
-                if (Flag)
+                if (firstRow)
                 {
                     for (int j = -radius; j <= radius; j++)
                     {
@@ -225,7 +225,7 @@ namespace ImageFilter
                         {
                             // Negative offsets are mirrored by Math.Abs, so the window around the
                             // origin reflects into the image instead of reading before the buffer.
-                            PosR = Math.Abs(k) * bytespersize + Math.Abs(j) * stride;
+                            PosR = Math.Abs(k) * bytesperpixel + Math.Abs(j) * stride;
                             PosG = PosR + 1;
                             PosB = PosR + 2;
                             int r2 = Srcarray[PosR];
@@ -253,13 +253,13 @@ namespace ImageFilter
 
                     Array.Copy(sumB, sumB2, smooth);
 
-                    Flag = false;
+                    firstRow = false;
                 }
                 else
                 {
                     for (int k = -radius; k <= radius; k++)
                     {
-                        PosR = Math.Abs(k) * bytespersize + Math.Abs(y - radius - 1) * stride;
+                        PosR = Math.Abs(k) * bytesperpixel + Math.Abs(y - radius - 1) * stride;
                         PosG = PosR + 1;
                         PosB = PosR + 2;
                         int r1 = Srcarray[PosR];
@@ -275,7 +275,7 @@ namespace ImageFilter
                         // Coordinates past the bottom or right edge wrap to the opposite side
                         // through the modulo, while coordinates before the top or left edge are
                         // mirrored.
-                        PosR = Math.Abs(k) * bytespersize + Math.Abs(y + radius) % height * stride;
+                        PosR = Math.Abs(k) * bytesperpixel + Math.Abs(y + radius) % height * stride;
                         PosG = PosR + 1;
                         PosB = PosR + 2;
                         int r2 = Srcarray[PosR];
@@ -328,7 +328,7 @@ namespace ImageFilter
                 {
                     for (int k = -radius; k <= radius; k++)
                     {
-                        PosR = Math.Abs(j - radius - 1) * bytespersize + Math.Abs(y + k) % height * stride;
+                        PosR = Math.Abs(j - radius - 1) * bytesperpixel + Math.Abs(y + k) % height * stride;
                         PosG = PosR + 1;
                         PosB = PosR + 2;
                         int r1 = Srcarray[PosR];
@@ -341,7 +341,7 @@ namespace ImageFilter
                         sumG2[intensity2] -= g1;
                         sumB2[intensity2] -= b1;
 
-                        PosR = Math.Abs(j + radius) % width * bytespersize + Math.Abs(y + k) % height * stride;
+                        PosR = Math.Abs(j + radius) % width * bytesperpixel + Math.Abs(y + k) % height * stride;
                         PosG = PosR + 1;
                         PosB = PosR + 2;
                         int r2 = Srcarray[PosR];
@@ -370,7 +370,7 @@ namespace ImageFilter
                         }
                     }
 
-                    PosR = j * bytespersize + y * stride;
+                    PosR = j * bytesperpixel + y * stride;
 
                     Dstarray[PosR + 0] = (byte)(sumR2[MaxIndex] / curMax);
 
